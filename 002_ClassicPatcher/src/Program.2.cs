@@ -6,7 +6,7 @@ namespace ClassicPatcher
 {
     internal static class GeneratedConfig
     {
-        public const string Endpoint = "http://203.0.113.10/game/patcher/classic/";
+        public const string Endpoint = "http://203.0.113.10/flyff/patcher/classic/";
         public const string Website = "https://game-portal.example/main/index";
         /// <summary>
         /// Returns a fresh PublicKey per call, so one caller changing its fields never affects

@@ -51,12 +51,12 @@ namespace ClassicPatcher {
             }
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("madrigal-sky.png"))
             using (Image source = stream != null ? Image.FromStream(stream) : null) if (source != null) art = new Bitmap(source);
-            engine = new Engine(directory, GeneratedConfig.Key(), new HttpTransport("http://203.0.113.10/flyff/patcher/classic/"), () => Engine.GameRunning(directory));
+            engine = new Engine(directory, GeneratedConfig.Key(), new HttpTransport(GeneratedConfig.Endpoint), () => Engine.GameRunning(directory));
             // The callback only stores fields. The animation timer copies them to the label and
             // repaints, so progress reports never touch controls directly.
             engine.Progress = (text, percent) => { message = text; progress = percent; };
             Button website = ButtonAt("WEBSITE", 44, 524, 125, false);
-            website.Click += (sender,e) => { try { Process.Start(new ProcessStartInfo("https://game-site.example/main/index") { UseShellExecute = true }); } catch(Exception ex) {message = ex.Message;} };
+            website.Click += (sender,e) => { try { Process.Start(new ProcessStartInfo(GeneratedConfig.Website) { UseShellExecute = true }); } catch(Exception ex) {message = ex.Message;} };
             settings = ButtonAt("SETTINGS", 182, 524, 125, false);
             // Changed display settings cancel readiness, so the player must check again before
             // Start is allowed.

@@ -16,7 +16,7 @@ namespace ClassicPatcher
     public static class SelfUpdate
     {
         public const int CurrentUpdaterVersion = 1;
-        const string Endpoint = "https://calritec.example/flyff/patcher/classic/";
+        const string Endpoint = GeneratedConfig.Endpoint;
         const long MaxExecutable = 32L * 1024 * 1024;
         const int MaxMetadata = 128 * 1024;
         const string HelperArgument = "--apply-self-update";
