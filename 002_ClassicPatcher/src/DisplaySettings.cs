@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 namespace ClassicPatcher {
     /// <summary>
@@ -60,7 +59,7 @@ namespace ClassicPatcher {
             lines.Add("resolution " + width + " " + height);
             lines.Add("fullscreen " + (fullScreen ? 1 : 0));
             try {
-                File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n", Encoding.ASCII);
+                File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n");
             } catch (UnauthorizedAccessException ex) {
                 throw new IOException("The game settings could not be saved. Make neuz.ini in the game folder writable and try again.", ex);
             }
