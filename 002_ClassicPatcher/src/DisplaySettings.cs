@@ -45,8 +45,8 @@ namespace ClassicPatcher {
         }
 
         /// <summary>
-        /// Replaces only the resolution and fullscreen lines; every other line the client wrote
-        /// stays as it was.
+        /// Replaces only the resolution and fullscreen lines; every other non-blank line the
+        /// client wrote stays as it was.
         /// </summary>
         public static void Write(string directory, int width, int height, bool fullScreen) {
             string file = SettingsFile(directory);
