@@ -355,7 +355,7 @@ namespace ClassicPatcher
                 if (hash != release.sha256) throw new IOException("A pending Patcher file changed outside the updater.");
                 // Commit only when this running launcher is already the new release. Otherwise the
                 // user must restart to finish.
-                if (Engine.HashFile(typeof(SelfUpdate).Assembly.Location) != release.sha256 || release.updaterVersion != 1)
+                if (Engine.HashFile(typeof(SelfUpdate).Assembly.Location) != release.sha256 || release.updaterVersion != CurrentUpdaterVersion)
                     throw new IOException("Restart the Patcher to finish its previous update.");
                 SaveState(root, release);
                 SetJournal(job, handoff, "committed");

@@ -345,8 +345,8 @@ namespace ClassicPatcher
                 { accepted.Remove(key); loaded.Remove(key); return false; }
                 Snapshot plugin = Capture(file, fullPath);
                 // The file is still reported as matching, but it is cached only if it did not
-                // change during hashing.
-                if (Same(before, plugin))
+                // change during hashing and its key fits the 220 characters that BeginCheck accepts.
+                if (Same(before, plugin) && key.Length <= 220)
                     accepted[key] = new Entry {
                         path = key, expectedHash = expectedHash,
                         verifiedUtcTicks = DateTime.UtcNow.Ticks, stamp = plugin
