@@ -1,4 +1,4 @@
-// Stand-in configuration for this machine, compiled in place of src/Program.2.cs with
+// Stand-in configuration for this machine, compiled in place of src/GeneratedConfig.cs with
 // -p:GeneratedConfig=<this file>: the launcher talks to the stand-in update server on loopback
 // and trusts the public half of signing-key.xml beside this file.
 using System.Security.Cryptography;
