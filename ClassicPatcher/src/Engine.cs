@@ -97,7 +97,7 @@ namespace ClassicPatcher {
 
         public string StartBlockedReason {
             get {
-                if (!ready || !(DateTime.UtcNow < readyIssuedUtc.AddMinutes(-10)) && !(DateTime.UtcNow >= readyExpiresUtc)) {
+                if (!ready || DateTime.UtcNow >= readyIssuedUtc.AddMinutes(-10) && DateTime.UtcNow < readyExpiresUtc) {
                     return readinessFailure;
                 }
                 return "The release check has expired. Click Check Updates.";

@@ -40,7 +40,7 @@ namespace ClassicPatcher {
             request.Proxy=null;
             request.Timeout=30000;
             request.ReadWriteTimeout=30000;
-            request.UserAgent="CalriTecPatcher/"+5;
+            request.UserAgent="CalriTecPatcher/"+Engine.LauncherVersion;
             request.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             HttpWebResponse response=(HttpWebResponse)request.GetResponse();
             // With redirects off, a 3xx response is returned rather than followed, and it is

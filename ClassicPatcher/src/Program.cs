@@ -131,7 +131,7 @@ namespace ClassicPatcher {
             Draw(g,"โลกใบเดิม ความรู้สึกครั้งใหม่",47,309,12,Accent,FontStyle.Regular,"Leelawadee UI");
             // 21 drifting dots: x spans 120–840, y spans 25–325, and alpha pulses between 50 and
             // 190.
-            for(int i=0;i<21;i++){double phase=frame*.018+i*1.79;float px=(float)(480+Math.Sin(phase*.61+i)*360);float fy=(float)(175+Math.Sin(phase+i*.37)*150);using(SolidBrush star=new SolidBrush(Color.FromArgb(50+(int)(70*(1+Math.Sin(phase))),45,183,241))) g.FillEllipse(star,px,fy,3,3);}
+            for(int i=0;i<21;i++){double phase=frame*.018+i*1.79;float px=(float)(480+Math.Sin(phase*.61+i)*360);float py=(float)(175+Math.Sin(phase+i*.37)*150);using(SolidBrush star=new SolidBrush(Color.FromArgb(50+(int)(70*(1+Math.Sin(phase))),45,183,241))) g.FillEllipse(star,px,py,3,3);}
             using(SolidBrush track=new SolidBrush(Color.FromArgb(24,50,83))) g.FillRectangle(track,52,451,848,7);
             // Progress is clamped to 0–100. For example, 50% fills 424 of the 848 pixels.
             using(SolidBrush bar=new SolidBrush(Accent)) g.FillRectangle(bar,52,451,848*Math.Max(0,Math.Min(100,progress))/100F,7);

@@ -171,7 +171,7 @@ namespace ClassicPatcher
                     loaded.Add(record.path, record);
                 }
             }
-            catch (System.Security.Cryptography.CryptographicException)
+            catch (CryptographicException)
             {
                 // Any fault discards the whole cache, so a half-loaded set is never used.
                 loaded.Clear();
@@ -343,13 +343,13 @@ namespace ClassicPatcher
                 // The comparison is ordinal, so hashFile must return lowercase hex.
                 if (!string.Equals(actual, expectedHash, StringComparison.Ordinal))
                 { accepted.Remove(key); loaded.Remove(key); return false; }
-                Snapshot plugin = Capture(file, fullPath);
+                Snapshot afterHashing = Capture(file, fullPath);
                 // The file is still reported as matching, but it is cached only if it did not
                 // change during hashing and its key fits the 220 characters that BeginCheck accepts.
-                if (Same(before, plugin) && key.Length <= 220)
+                if (Same(before, afterHashing) && key.Length <= 220)
                     accepted[key] = new Entry {
                         path = key, expectedHash = expectedHash,
-                        verifiedUtcTicks = DateTime.UtcNow.Ticks, stamp = plugin
+                        verifiedUtcTicks = DateTime.UtcNow.Ticks, stamp = afterHashing
                     };
                 else accepted.Remove(key);
                 return true;
@@ -400,7 +400,7 @@ namespace ClassicPatcher
                 // alone.
                 temp = null;
             }
-            catch (System.Security.Cryptography.CryptographicException)
+            catch (CryptographicException)
             { Fallback("Could not save verification cache; next check will read file contents."); }
             catch (InvalidDataException)
             { Fallback("Could not save verification cache; next check will read file contents."); }
