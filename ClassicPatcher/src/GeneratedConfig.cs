@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace ClassicPatcher
 {
     internal static class GeneratedConfig

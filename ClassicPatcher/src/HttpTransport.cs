@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Web.Script.Serialization;
 
 namespace ClassicPatcher {
     public sealed class PublicKey {public string keyId,n,e;}

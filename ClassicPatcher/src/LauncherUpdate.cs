@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace ClassicPatcher {
     /// <summary>
     /// A data holder only; nothing in this class checks its values.

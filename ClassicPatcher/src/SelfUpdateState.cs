@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 namespace ClassicPatcher {
     /// <summary>
     /// These classes only hold fields. Nothing here checks schemaVersion, hashes, paths or process
